@@ -1,0 +1,101 @@
+namespace BuildSummaryExport {
+    using System.Collections.Generic;
+    using System.IO;
+    using UnityEditor;
+    using UnityEditor.Build.Reporting;
+    using UnityEngine;
+    using AssetBundleReporting;
+    using CsvOutput;
+    using Files;
+    using dveTV181ZjZQmvmVt5;
+    using String = System.String;
+
+    /// <summary>
+    /// Writes the build summary as a two-column Key,Value CSV named summary.csv in the exporter's
+    /// output directory.
+    /// </summary>
+    class BuildSummaryWriter : SingletonBase<BuildSummaryWriter> {
+        List<string> rowBuffer;
+
+        [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        void WriteRow (StreamWriter writer, String key, String value) {
+            // The buffer is created on first use and reused for every row, so each call adds no
+            // new list.
+            if (rowBuffer == null) { rowBuffer = new List<String> (2); }
+
+            { rowBuffer.Clear (); }
+            { rowBuffer.Add (key); }
+            { rowBuffer.Add (value); }
+            // The buffer always holds exactly two cells here, matching the count passed.
+            CsvHelper.qeXptmk5g (writer, rowBuffer, 2);
+
+            { rowBuffer.Clear (); }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void WriteSummary () {
+            StreamWriter writer;
+            UnityEditor.Build.Reporting.BuildReport report;
+            UnityEditor.Build.Reporting.BuildSummary summary;
+            string sizeText;
+            long linkedSize;
+            ulong reportedSize;
+
+            {
+                // The writer comes from a shared cache and is flushed, not closed, at the end, so
+                // it stays open for other users.
+                writer = SingletonBase<LogWriterCache>.J6oINR6pR.GetOrOpenWriter (SingletonBase<BuildReportExporter2>.J6oINR6pR.OutputDirectory + "summary.csv");
+            }
+            { report = SingletonBase<BuildReportExporter2>.J6oINR6pR.BuildReport; }
+
+            summary = report.summary;
+
+            { WriteRow (writer, "Key", "Value"); }
+
+            { WriteRow (writer, "Name", UnityEngine.Application.productName); }
+
+            { WriteRow (writer, "Platform", summary.platform.ToString ()); }
+
+            { WriteRow (writer, "BuildResult", summary.result.ToString ()); }
+
+            { WriteRow (writer, "OutputPath", String.Format ("[{0}][{1}]{2}", SingletonBase<BuildReportExporter2>.J6oINR6pR.BundlePathSource.ToString (), SingletonBase<BuildReportExporter2>.J6oINR6pR.IsBundlePathValid ? "Found" : "NotFound", SingletonBase<BuildReportExporter2>.J6oINR6pR.BundlePath)); }
+
+            { WriteRow (writer,
+                "StartTime",
+                summary.buildStartedAt.ToLocalTime ().ToString ("yy-MM-dd HH:mm:ss")); }
+
+            { WriteRow (
+                writer,
+                "TotalTime",
+                summary.totalTime.TotalSeconds.ToString ()); }
+
+            // While a report is still pending and a linked object exists, the size comes from that
+            // object instead of the summary's total size.
+            if (SingletonBase<BuildReportExporter2>.J6oINR6pR.IsReportPending && SingletonBase<BuildReportExporter2>.J6oINR6pR.ReportGuidLink != null) {
+                linkedSize = SingletonBase<BuildReportExporter2>.J6oINR6pR.ReportGuidLink.QXJMQanOyG ();
+                sizeText = linkedSize.ToString ();
+            } else {
+                // totalSize is unsigned, so this branch keeps a separate ulong rather than reusing
+                // linkedSize.
+                reportedSize = summary.totalSize;
+                { sizeText = reportedSize.ToString (); }
+            }
+
+            { WriteRow (writer, "TotalSize", sizeText); }
+
+            { WriteRow (writer, "Options", summary.options.ToString ()); }
+
+            { writer.Flush (); }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnStart () {
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void OnStop () {
+        }
+
+    }
+
+}

@@ -1,0 +1,24 @@
+using System.IO;
+using System.Runtime.CompilerServices;
+using BuildFileSets;
+
+namespace WELVANO.BuildReportSDK.MiniGame
+{
+    /// <summary>
+    /// 辅助方法
+    /// </summary>
+    public class MiniGameHelper
+    {
+        /// <summary>
+        /// 获取跟游戏数据相关的统计信息
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static BuildFileSet CreateBuildFileSet(object directory, object relativePath)
+        {
+            // Path.Combine returns relativePath alone when it is rooted.
+            string fullDataPath = Path.Combine((string)directory, (string)relativePath);
+            BuildFileSet result = new BuildFileSet(fullDataPath);
+            return result;
+        }
+    }
+}
