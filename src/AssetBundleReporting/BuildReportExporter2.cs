@@ -9,6 +9,7 @@ using UnityEditor.Build.Reporting;
 using UnityEngine;
 using WELVANO.BuildReportSDK;
 using WELVANO.BuildReportSDK.MiniGame;
+using WELVANO.BuildReportSDK.Mobile;
 using Object = UnityEngine.Object;
 
 namespace AssetBundleReporting
@@ -33,7 +34,7 @@ namespace AssetBundleReporting
         public Object LoadedReportAsset;
         public UnityEditor.BuildTarget BuildTarget;
         public bool IsReportPending;
-        public ReportGuidEntry ReportGuidLink;
+        public MobileAppendix ReportGuidLink;
         public string BundlePath;
         public bool IsBundlePathValid;
         public BundlePathSourceTag BundlePathSource;
@@ -45,10 +46,10 @@ namespace AssetBundleReporting
         public BuildInfo ActivePlatformSettings;
 
         /// <summary>
-        /// Rebuilds the channel descriptors each time, because ClearReferences nulls them and
+        /// Rebuilds the channel descriptors each time, because OnFinish nulls them and
         /// ExportBuildReport would otherwise dereference null on web targets.
         /// </summary>
-        public override void ResetState()
+        public override void OnPrepare()
         {
             MobileBundleType = MobileBundleType.Unknown;
             BundlePathSource = BundlePathSourceTag.Unkonwn;
@@ -150,7 +151,7 @@ namespace AssetBundleReporting
                     IsBundlePathValid = true;
                     // Only a file, not a directory, passes File.Exists, so a folder output path on
                     // mobile never gets a link.
-                    ReportGuidLink = GuidLinkFactory.Create(BundlePath, BuildReport.summary.guid.ToString());
+                    ReportGuidLink = MobileHelper.GenerateMobileAppendix(BundlePath, BuildReport.summary.guid.ToString());
                 }
                 else if (string.IsNullOrEmpty(BundlePath))
                 {
@@ -204,10 +205,6 @@ namespace AssetBundleReporting
 
         private void LoadAssetDatabaseBundleConfig(BuildInfo channelInfoXScriptableObject)
         {
-            // HasScriptableObjects is reset on every call, so after both channel loads it reflects
-            // only the second (DY) pass; a WX match found first is lost when the DY scan finds
-            // nothing.
-            HasScriptableObjects = false;
             var bundleConfigFinds = AssetDatabase.FindAssets("t:ScriptableObject");
 
             foreach (var bundleCfgFind in bundleConfigFinds)
@@ -313,7 +310,7 @@ namespace AssetBundleReporting
             }
         }
 
-        public override void ClearReferences()
+        public override void OnFinish()
         {
             OutputDirectory = null;
             BuildReport = null;

@@ -18,6 +18,12 @@ namespace BuildFileSets
         private readonly FileRecords.FileRecord[] files;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        internal BuildFileSet(string directory)
+        {
+            files = CollectFiles(directory).ToArray();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
         internal FileRecords.FileRecord[] Files()
         {

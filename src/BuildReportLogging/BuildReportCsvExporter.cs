@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.IO;
 using AssetBundleReporting;
-using dveTV181ZjZQmvmVt5;
 using Files;
 using UnityEditor;
 using UnityEditor.Build.Reporting;
@@ -22,10 +21,10 @@ namespace BuildReportLogging
 
 		public void WriteReport()
 		{
-			StreamWriter stepsWriter = SingletonBase<LogWriterCache>.J6oINR6pR.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.J6oINR6pR.OutputDirectory, "build_steps.csv"));
+			StreamWriter stepsWriter = SingletonBase<LogWriterCache>.Instance.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.Instance.OutputDirectory, "build_steps.csv"));
 			WriteStepHeader(stepsWriter);
 
-			BuildReport report = SingletonBase<BuildReportExporter2>.J6oINR6pR.BuildReport;
+			BuildReport report = SingletonBase<BuildReportExporter2>.Instance.BuildReport;
 			BuildStep[] steps = report.steps;
 
 			for(int stepIndex = 0; stepIndex < steps.Length; stepIndex++)
@@ -117,7 +116,7 @@ namespace BuildReportLogging
 				rowBuffer.Add(warningIds);
 				rowBuffer.Add(exceptionIds);
 				rowBuffer.Add(errorIds);
-				CsvOutput.CsvHelper.qeXptmk5g(stepsWriter, rowBuffer, 8);
+				CsvOutput.CsvHelper.WriteRow(stepsWriter, rowBuffer, 8);
 				rowBuffer.Clear();
 			}
 
@@ -129,67 +128,67 @@ namespace BuildReportLogging
 
 			StreamWriter logWriter, assertWriter, warningWriter, exceptionWriter, errorWriter;
 
-			logWriter = SingletonBase<LogWriterCache>.J6oINR6pR.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.J6oINR6pR.OutputDirectory, "log_msgs.csv"));
-			CsvOutput.CsvHelper.qeXptmk5g(logWriter, header, 2);
+			logWriter = SingletonBase<LogWriterCache>.Instance.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.Instance.OutputDirectory, "log_msgs.csv"));
+			CsvOutput.CsvHelper.WriteRow(logWriter, header, 2);
 
 			foreach(var kvp in logMessageIds)
 			{
 				rowBuffer.Clear();
 				rowBuffer.Add(kvp.Value.ToString());
 				rowBuffer.Add(kvp.Key);
-				CsvOutput.CsvHelper.qeXptmk5g(logWriter, rowBuffer, 2);
+				CsvOutput.CsvHelper.WriteRow(logWriter, rowBuffer, 2);
 			}
 
 			logWriter.Flush();
 
-			assertWriter = SingletonBase<LogWriterCache>.J6oINR6pR.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.J6oINR6pR.OutputDirectory, "assert_msgs.csv"));
-			CsvOutput.CsvHelper.qeXptmk5g(assertWriter, header, 2);
+			assertWriter = SingletonBase<LogWriterCache>.Instance.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.Instance.OutputDirectory, "assert_msgs.csv"));
+			CsvOutput.CsvHelper.WriteRow(assertWriter, header, 2);
 
 			foreach(var kvp in assertMessageIds)
 			{
 				rowBuffer.Clear();
 				rowBuffer.Add(kvp.Value.ToString());
 				rowBuffer.Add(kvp.Key);
-				CsvOutput.CsvHelper.qeXptmk5g(assertWriter, rowBuffer, 2);
+				CsvOutput.CsvHelper.WriteRow(assertWriter, rowBuffer, 2);
 			}
 
 			assertWriter.Flush();
 
-			warningWriter = SingletonBase<LogWriterCache>.J6oINR6pR.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.J6oINR6pR.OutputDirectory, "warning_msgs.csv"));
-			CsvOutput.CsvHelper.qeXptmk5g(warningWriter, header, 2);
+			warningWriter = SingletonBase<LogWriterCache>.Instance.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.Instance.OutputDirectory, "warning_msgs.csv"));
+			CsvOutput.CsvHelper.WriteRow(warningWriter, header, 2);
 
 			foreach(var kvp in warningMessageIds)
 			{
 				rowBuffer.Clear();
 				rowBuffer.Add(kvp.Value.ToString());
 				rowBuffer.Add(kvp.Key);
-				CsvOutput.CsvHelper.qeXptmk5g(warningWriter, rowBuffer, 2);
+				CsvOutput.CsvHelper.WriteRow(warningWriter, rowBuffer, 2);
 			}
 
 			warningWriter.Flush();
 
-			exceptionWriter = SingletonBase<LogWriterCache>.J6oINR6pR.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.J6oINR6pR.OutputDirectory, "exception_msgs.csv"));
-			CsvOutput.CsvHelper.qeXptmk5g(exceptionWriter, header, 2);
+			exceptionWriter = SingletonBase<LogWriterCache>.Instance.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.Instance.OutputDirectory, "exception_msgs.csv"));
+			CsvOutput.CsvHelper.WriteRow(exceptionWriter, header, 2);
 
 			foreach(var kvp in exceptionMessageIds)
 			{
 				rowBuffer.Clear();
 				rowBuffer.Add(kvp.Value.ToString());
 				rowBuffer.Add(kvp.Key);
-				CsvOutput.CsvHelper.qeXptmk5g(exceptionWriter, rowBuffer, 2);
+				CsvOutput.CsvHelper.WriteRow(exceptionWriter, rowBuffer, 2);
 			}
 
 			exceptionWriter.Flush();
 
-			errorWriter = SingletonBase<LogWriterCache>.J6oINR6pR.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.J6oINR6pR.OutputDirectory, "error_msgs.csv"));
-			CsvOutput.CsvHelper.qeXptmk5g(errorWriter, header, 2);
+			errorWriter = SingletonBase<LogWriterCache>.Instance.GetOrOpenWriter(string.Concat(SingletonBase<BuildReportExporter2>.Instance.OutputDirectory, "error_msgs.csv"));
+			CsvOutput.CsvHelper.WriteRow(errorWriter, header, 2);
 
 			foreach(var kvp in errorMessageIds)
 			{
 				rowBuffer.Clear();
 				rowBuffer.Add(kvp.Value.ToString());
 				rowBuffer.Add(kvp.Key);
-				CsvOutput.CsvHelper.qeXptmk5g(errorWriter, rowBuffer, 2);
+				CsvOutput.CsvHelper.WriteRow(errorWriter, rowBuffer, 2);
 			}
 
 			errorWriter.Flush();
@@ -206,15 +205,15 @@ namespace BuildReportLogging
 			rowBuffer.Add("WarningMsgID");
 			rowBuffer.Add("ExceptionMsgID");
 			rowBuffer.Add("ErrorMsgID");
-			CsvOutput.CsvHelper.qeXptmk5g(writer, rowBuffer, 8);
+			CsvOutput.CsvHelper.WriteRow(writer, rowBuffer, 8);
 			rowBuffer.Clear();
 		}
 
-		public override void OnReset()
+		public override void OnFinish()
 		{
 		}
 
-		public override void InitializeCollections()
+		public override void OnPrepare()
 		{
 			logMessageIds = new Dictionary<string, int>();
 			assertMessageIds = new Dictionary<string, int>();

@@ -7,7 +7,6 @@ namespace BuildSummaryExport {
     using AssetBundleReporting;
     using CsvOutput;
     using Files;
-    using dveTV181ZjZQmvmVt5;
     using String = System.String;
 
     /// <summary>
@@ -27,7 +26,7 @@ namespace BuildSummaryExport {
             { rowBuffer.Add (key); }
             { rowBuffer.Add (value); }
             // The buffer always holds exactly two cells here, matching the count passed.
-            CsvHelper.qeXptmk5g (writer, rowBuffer, 2);
+            CsvHelper.WriteRow (writer, rowBuffer, 2);
 
             { rowBuffer.Clear (); }
         }
@@ -44,9 +43,9 @@ namespace BuildSummaryExport {
             {
                 // The writer comes from a shared cache and is flushed, not closed, at the end, so
                 // it stays open for other users.
-                writer = SingletonBase<LogWriterCache>.J6oINR6pR.GetOrOpenWriter (SingletonBase<BuildReportExporter2>.J6oINR6pR.OutputDirectory + "summary.csv");
+                writer = SingletonBase<LogWriterCache>.Instance.GetOrOpenWriter (SingletonBase<BuildReportExporter2>.Instance.OutputDirectory + "summary.csv");
             }
-            { report = SingletonBase<BuildReportExporter2>.J6oINR6pR.BuildReport; }
+            { report = SingletonBase<BuildReportExporter2>.Instance.BuildReport; }
 
             summary = report.summary;
 
@@ -58,7 +57,7 @@ namespace BuildSummaryExport {
 
             { WriteRow (writer, "BuildResult", summary.result.ToString ()); }
 
-            { WriteRow (writer, "OutputPath", String.Format ("[{0}][{1}]{2}", SingletonBase<BuildReportExporter2>.J6oINR6pR.BundlePathSource.ToString (), SingletonBase<BuildReportExporter2>.J6oINR6pR.IsBundlePathValid ? "Found" : "NotFound", SingletonBase<BuildReportExporter2>.J6oINR6pR.BundlePath)); }
+            { WriteRow (writer, "OutputPath", String.Format ("[{0}][{1}]{2}", SingletonBase<BuildReportExporter2>.Instance.BundlePathSource.ToString (), SingletonBase<BuildReportExporter2>.Instance.IsBundlePathValid ? "Found" : "NotFound", SingletonBase<BuildReportExporter2>.Instance.BundlePath)); }
 
             { WriteRow (writer,
                 "StartTime",
@@ -71,8 +70,8 @@ namespace BuildSummaryExport {
 
             // While a report is still pending and a linked object exists, the size comes from that
             // object instead of the summary's total size.
-            if (SingletonBase<BuildReportExporter2>.J6oINR6pR.IsReportPending && SingletonBase<BuildReportExporter2>.J6oINR6pR.ReportGuidLink != null) {
-                linkedSize = SingletonBase<BuildReportExporter2>.J6oINR6pR.ReportGuidLink.QXJMQanOyG ();
+            if (SingletonBase<BuildReportExporter2>.Instance.IsReportPending && SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink != null) {
+                linkedSize = SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink.BuildSize;
                 sizeText = linkedSize.ToString ();
             } else {
                 // totalSize is unsigned, so this branch keeps a separate ulong rather than reusing
@@ -89,11 +88,11 @@ namespace BuildSummaryExport {
         }
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void OnStart () {
+        public override void OnPrepare () {
         }
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void OnStop () {
+        public override void OnFinish () {
         }
 
     }

@@ -2,7 +2,7 @@ namespace CommandLineSettings {
     using System.Collections.Generic;
     using UnityEditor;
     using UnityEngine;
-    using dveTV181ZjZQmvmVt5;
+    using Files;
 
     /// <summary>
     /// Holds settings read from the editor's command line.
@@ -15,7 +15,7 @@ namespace CommandLineSettings {
         public string logFile;
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void ResetFields () {
+        public override void OnPrepare () {
             // logFile is not reset here, so it keeps its last value until LoadArguments runs.
             tempValue = string.Empty;
 
@@ -78,7 +78,7 @@ namespace CommandLineSettings {
         }
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void OnStop () {
+        public override void OnFinish () {
         }
 
     }

@@ -19,6 +19,14 @@ namespace FileRecords
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         private readonly long uncompressedSize;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal FileRecord(string fileName, long compressedSize, long uncompressedSize)
+        {
+            this.fileName = fileName;
+            this.compressedSize = compressedSize;
+            this.uncompressedSize = uncompressedSize;
+        }
+
         /// <summary>
         /// Holds only the file name, without its directory.
         /// </summary>

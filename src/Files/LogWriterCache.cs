@@ -5,13 +5,13 @@ namespace Files
 {
     /// <summary>
     /// Keeps one auto-flushing writer per path until CloseAllWriters; after that call the cache is
-    /// null and Initialize must run again before any lookup.
+    /// null and OnPrepare must run again before any lookup.
     /// </summary>
     internal class LogWriterCache : SingletonBase<LogWriterCache>
     {
         private   Dictionary<string, StreamWriter> _writers;
 
-        public override void Initialize()
+        public override void OnPrepare()
         {
             _writers = new Dictionary<string, StreamWriter>();
         }
@@ -67,7 +67,7 @@ namespace Files
             streamWriter.Dispose();
         }
 
-        public override void Cleanup()
+        public override void OnFinish()
         {
             CloseAllWriters();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using AssetBundleReporting;
+using LitJson;
 using Files;
 using Paths;
 using UnityEditor;
@@ -20,7 +21,7 @@ namespace ProjectInfoExporter
             // An empty appId stands for "no active platform settings". The check at 157 then never
             // reaches ActivePlatformSettings.
             string appId = SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings != null
-                ? SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings.AppId
+                ? SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings.Version
                 : string.Empty;
 
             // Local time, 14 digits in yyyyMMddHHmmss order.
@@ -31,11 +32,11 @@ namespace ProjectInfoExporter
             minigameconfigjson["ProductName"] = PlayerSettings.productName;
             minigameconfigjson["Platform"] = EditorUserBuildSettings.activeBuildTarget.ToString();
 
-            // The key is named after the platform: a PlatformName of "X" gives "X_AppID". It is
+            // The key is named after the platform: a ProductName of "X" gives "X_AppID". It is
             // written only when an app id exists.
             if (hasScriptableObjects && !string.IsNullOrEmpty(appId))
             {
-                string platformName = SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings.PlatformName;
+                string platformName = SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings.ProductName;
                 minigameconfigjson[platformName + "_AppID"] = appId;
             }
 
@@ -49,11 +50,11 @@ namespace ProjectInfoExporter
             sw.WriteLine(writer.ToString());
             sw.Flush();
 
-            // This runs even when appId is empty. The settings' ConfigJson goes out verbatim and
+            // This runs even when appId is empty. The settings' JSON (BuildTarget) goes out verbatim and
             // replaces any existing minigameconfig.json.
             if (hasScriptableObjects && SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings != null)
             {
-                string configContent = SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings.ConfigJson;
+                string configContent = SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings.BuildTarget;
                 File.WriteAllText(BuildReportHelpers.GetReportDirectory() + "minigameconfig.json", configContent);
             }
         }

@@ -25,6 +25,28 @@ namespace ZipArchive
         private long endOfCentralDirectoryOffset;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public ZipArchiveReader(string path)
+        {
+            stream = new FileStream(path, FileMode.Open, FileAccess.Read);
+            Validate();
+            filePath = path;
+            fileLength = stream.Length;
+            entries = new List<ZipEntry>();
+
+            long offset = GetCentralDirectoryOffset();
+            int count = GetEntryCount();
+            for (int i = 0; i < count; i++)
+            {
+                int nameLength = ReadUInt16(offset + 28);
+                int extraLength = ReadUInt16(offset + 30);
+                int commentLength = ReadUInt16(offset + 32);
+                entries.Add(new ZipEntry(ReadString(offset + 46, nameLength), ReadUInt32(offset + 20), ReadUInt32(offset + 24)));
+                // The next record starts after the name, the extra field and the comment.
+                offset += 46 + nameLength + extraLength + commentLength;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public string FilePath()
         {
             return filePath;

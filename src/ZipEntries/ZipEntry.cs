@@ -23,6 +23,15 @@ namespace ZipEntries
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         private readonly uint uncompressedSize;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ZipEntry(string fullName, uint compressedSize, uint uncompressedSize)
+        {
+            this.fullName = fullName;
+            name = fullName.Substring(fullName.LastIndexOf('/') + 1);
+            this.compressedSize = compressedSize;
+            this.uncompressedSize = uncompressedSize;
+        }
+
         public string Name
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

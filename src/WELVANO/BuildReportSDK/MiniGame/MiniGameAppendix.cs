@@ -11,7 +11,7 @@ namespace WELVANO.BuildReportSDK.MiniGame
     {
         internal MiniGameAppendix(string miniGameOutputPath)
         {
-            List<MiniGameOutputFile> outputFiles = PrepareMiniGameOutputFiles(miniGameOutputPath);
+            List<FileRecords.FileRecord> outputFiles = PrepareMiniGameOutputFiles(miniGameOutputPath);
             Files = outputFiles.ToArray();
         }
 
@@ -19,13 +19,13 @@ namespace WELVANO.BuildReportSDK.MiniGame
         /// Searches every subdirectory, so a missing or unreadable output path throws from
         /// Directory.GetFiles.
         /// </summary>
-        private static List<MiniGameOutputFile> PrepareMiniGameOutputFiles(string miniGameOutputPath)
+        private static List<FileRecords.FileRecord> PrepareMiniGameOutputFiles(string miniGameOutputPath)
         {
             List<string> tempCodeFilePathList = new List<string>();
             List<string> tempDataFilePathList = new List<string>();
             List<string> uncompressedCodeFilePathList = new List<string>();
             List<string> uncompressedDataFilePathList = new List<string>();
-            List<MiniGameOutputFile> outputFiles = new List<MiniGameOutputFile>();
+            List<FileRecords.FileRecord> outputFiles = new List<FileRecords.FileRecord>();
 
             foreach (string codeNamePattern in wasmCodeNamePatterns)
             {
@@ -49,11 +49,11 @@ namespace WELVANO.BuildReportSDK.MiniGame
                 if (uncompressedCodeFilePathList.Count > 0)
                 {
                     var uncompressedCodeFileInfo = new FileInfo(uncompressedCodeFilePathList[0]);
-                    outputFiles.Add(new MiniGameOutputFile(codeFileInfo.Name, codeFileInfo.Length, uncompressedCodeFileInfo.Length));
+                    outputFiles.Add(new FileRecords.FileRecord(codeFileInfo.Name, codeFileInfo.Length, uncompressedCodeFileInfo.Length));
                 }
                 else
                 {
-                    outputFiles.Add(new MiniGameOutputFile(codeFileInfo.Name, codeFileInfo.Length, 0L));
+                    outputFiles.Add(new FileRecords.FileRecord(codeFileInfo.Name, codeFileInfo.Length, 0L));
                 }
             }
             if (tempDataFilePathList.Count > 0)
@@ -62,11 +62,11 @@ namespace WELVANO.BuildReportSDK.MiniGame
                 if (uncompressedDataFilePathList.Count > 0)
                 {
                     var uncompressedDataFileInfo = new FileInfo(uncompressedDataFilePathList[0]);
-                    outputFiles.Add(new MiniGameOutputFile(dataFileInfo.Name, dataFileInfo.Length, uncompressedDataFileInfo.Length));
+                    outputFiles.Add(new FileRecords.FileRecord(dataFileInfo.Name, dataFileInfo.Length, uncompressedDataFileInfo.Length));
                 }
                 else
                 {
-                    outputFiles.Add(new MiniGameOutputFile(dataFileInfo.Name, dataFileInfo.Length, 0L));
+                    outputFiles.Add(new FileRecords.FileRecord(dataFileInfo.Name, dataFileInfo.Length, 0L));
                 }
             }
             // Files is never empty: with no compressed files found, one entry with an empty name
@@ -74,12 +74,12 @@ namespace WELVANO.BuildReportSDK.MiniGame
             if (outputFiles.Count == 0)
             {
                 // set empty file
-                outputFiles.Add(new MiniGameOutputFile(string.Empty, 0L, 0L));
+                outputFiles.Add(new FileRecords.FileRecord(string.Empty, 0L, 0L));
             }
             return outputFiles;
         }
 
-        internal MiniGameOutputFile[] Files { get; }
+        internal FileRecords.FileRecord[] Files { get; }
 
         /// <summary>
         /// Passed to Directory.GetFiles without wildcards, so it matches files named exactly this

@@ -1,3 +1,5 @@
+using LitJson;
+
 namespace WELVANO.BuildReportSDK.Tools.LitJson
 {
     /// <summary>

@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using System.IO;
+using ZipArchive;
+using ZipEntries;
+
+namespace WELVANO.BuildReportSDK.Mobile
+{
+    /// <summary>
+    /// The size of an .apk or .ipa on disk and the entries of its archive.
+    /// </summary>
+    internal class MobileAppendix
+    {
+        internal MobileAppendix(string applicationPath)
+        {
+            BuildSize = new FileInfo(applicationPath).Length;
+            using (var reader = new ZipArchiveReader(applicationPath))
+            {
+                Files = reader.Entries();
+            }
+        }
+
+        internal long BuildSize { get; }
+
+        internal List<ZipEntry> Files { get; }
+    }
+}

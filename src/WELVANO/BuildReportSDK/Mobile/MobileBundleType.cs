@@ -1,0 +1,7 @@
+namespace WELVANO.BuildReportSDK.Mobile
+{
+    internal enum MobileBundleType
+    {
+        Unknown
+    }
+}
