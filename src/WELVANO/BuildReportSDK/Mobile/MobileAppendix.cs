@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using ZipArchive;
 using ZipEntries;
 
@@ -12,9 +11,9 @@ namespace WELVANO.BuildReportSDK.Mobile
     {
         internal MobileAppendix(string applicationPath)
         {
-            BuildSize = new FileInfo(applicationPath).Length;
             using (var reader = new ZipArchiveReader(applicationPath))
             {
+                BuildSize = reader.FileLength();
                 Files = reader.Entries();
             }
         }
