@@ -213,9 +213,8 @@ namespace AssetBundleReporting
 
                 try
                 {
-                    // Settings is overwritten for every ScriptableObject in the project, so after
-                    // the loop it holds whichever asset came last, not necessarily the matched
-                    // channel settings.
+                    // Settings holds each ScriptableObject in turn; the loop stops at the matched
+                    // channel settings, so they stay in it.
                     channelInfoXScriptableObject.Settings = AssetDatabase.LoadAssetAtPath<ScriptableObject>(allAssetPaths);
                 }
                 catch
@@ -261,6 +260,7 @@ namespace AssetBundleReporting
                                         // BuildTarget here receives the JSON text of the settings
                                         // object, not a platform value.
                                         channelInfoXScriptableObject.BuildTarget = JsonUtility.ToJson(channelInfoXScriptableObject.Settings);
+                                        return;
                                     }
                                 }
                             }
@@ -298,6 +298,7 @@ namespace AssetBundleReporting
                             {
                                 HasScriptableObjects = true;
                                 channelInfoXScriptableObject.BuildTarget = JsonUtility.ToJson(channelInfoXScriptableObject.Settings);
+                                return;
                             }
                         }
                     }

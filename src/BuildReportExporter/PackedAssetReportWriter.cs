@@ -42,7 +42,7 @@ namespace BuildReportExporter
                     var appendix = m_Appendices.GetArrayElementAtIndex(i);
                     Debug.Log(i);
 
-                    if (appendix.objectReferenceValue.GetType() != typeof(UnityEngine.Object))
+                    if (appendix.objectReferenceValue == null)
                         continue;
 
                     SerializedObject so = new SerializedObject(appendix.objectReferenceValue);

@@ -25,6 +25,13 @@ namespace UnityEditor.Build.Reporting
         Development = 1
     }
 
+    /// <summary>
+    /// A report appendix: one packed file and the assets in it.
+    /// </summary>
+    public class PackedAssets : Object
+    {
+    }
+
     public class BuildReport : Object
     {
         public BuildSummary summary;

@@ -249,9 +249,12 @@ namespace UnityEditor
 
         public int arraySize => node.AsArray().Count;
 
-        public SerializedProperty GetArrayElementAtIndex(int index) => Of(node.AsArray()[index]);
+        public SerializedProperty GetArrayElementAtIndex(int index) => new SerializedProperty(node.AsArray()[index]);
 
-        public Object objectReferenceValue => new Object { SerializedData = node as JsonObject };
+        /// <summary>
+        /// The referenced object, a report appendix's PackedAssets; null for a null reference.
+        /// </summary>
+        public Object objectReferenceValue => node is JsonObject data ? new PackedAssets { SerializedData = data } : null;
 
         public string stringValue => node.GetValue<string>();
 

@@ -29,7 +29,8 @@ namespace BuildReportSDK.Tests
                           { "path": "{{root}}/Builds/Linux/game_Data/data.unity3d", "size": 400 } ]
                         """,
                     appendices: """
-                        [ { "m_ShortPath": "sharedassets0.assets",
+                        [ null,
+                          { "m_ShortPath": "sharedassets0.assets",
                             "m_Contents": [ { "buildTimeAssetPath": "Assets/Textures/hero.png", "packedSize": 2048 },
                                             { "buildTimeAssetPath": "Assets/Gone/old.mat", "packedSize": 16 } ] },
                           { "m_ShortPath": "resources.resource",

@@ -34,6 +34,20 @@ namespace BuildReportSDK.Tests
         }
 
         [Fact]
+        public void ReportWithNoFiles_WritesTheHeaderAndTheTablesAfterIt()
+        {
+            using (var project = new ProjectFolder())
+            {
+                project.WriteReport("\"StandaloneLinux64\"", "Builds/game");
+
+                project.Run();
+
+                Assert.Equal("File,Size", project.Output("output_files.csv").Trim());
+                Assert.Contains("\"Platform\"      : \"StandaloneLinux64\"", project.Output("projectinfo.json"));
+            }
+        }
+
+        [Fact]
         public void LoadedReport_IsCopiedByWriteTime_TempAssetsGo_AndASecondRunStartsEmpty()
         {
             using (var project = new ProjectFolder())

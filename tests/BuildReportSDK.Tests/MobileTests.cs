@@ -90,6 +90,30 @@ namespace BuildReportSDK.Tests
         }
 
         [Fact]
+        public void FileRows_KeepWholeNamesThatShareLettersOrAreAPrefixOfAnother()
+        {
+            using (var project = new ProjectFolder())
+            {
+                project.WriteReport("\"iOS\"", "Builds/game.ipa", files: """[ { "path": "Builds/game.ipa", "size": 1 } ]""");
+                WriteZip(project, "Builds/game.ipa", ("Payload/Game.app/Info.plist", "plist"), ("Payload/Game.app/Info", "info"));
+
+                project.Run();
+
+                Assert.Equal(new[] { "Info.plist", "Info" }, project.Csv("output_files.csv").Skip(1).Select(row => row[0]));
+            }
+
+            using (var project = new ProjectFolder())
+            {
+                project.WriteReport("\"Android\"", "Builds/game.apk",
+                    files: """[ { "path": "Builds/game.apk", "size": 700 }, { "path": "Builds/game", "size": 7 } ]""");
+
+                project.Run();
+
+                Assert.Equal("File,Size|game.apk,700|game,7", Rows(project, "output_files.csv"));
+            }
+        }
+
+        [Fact]
         public void BundleNotThere_ReportsTheReportsOwnSizeAndFiles()
         {
             using (var project = new ProjectFolder())

@@ -119,7 +119,8 @@ namespace WELVANO.BuildReportSDK
                     return;
 
                 // The common prefix starts as the first appendix path and is cut to the longest
-                // prefix shared with every non-temp path, so the rows show paths relative to it.
+                // prefix shared with every non-temp path, then back to its last folder, so the rows
+                // show paths relative to that folder.
                 string commonPath = SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink.Files[0].FullName();
                 foreach (var file in SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink.Files)
                 {
@@ -128,11 +129,10 @@ namespace WELVANO.BuildReportSDK
                     {
                         continue;
                     }
-                    // A path that is only a prefix of the current common part leaves it unchanged,
-                    // so such a path may later be cut to an empty name.
-                    for (int i = 0; i < commonPath.Length && i < path.Length; i++)
+                    // A path that is only a prefix of the current common part cuts it to that path.
+                    for (int i = 0; i < commonPath.Length; i++)
                     {
-                        if (commonPath[i] == path[i])
+                        if (i < path.Length && commonPath[i] == path[i])
                             continue;
                         else
                         {
@@ -141,6 +141,7 @@ namespace WELVANO.BuildReportSDK
                         }
                     }
                 }
+                commonPath = commonPath.Substring(0, commonPath.LastIndexOf('/') + 1);
 
                 foreach (var file in SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink.Files)
                 {
@@ -192,8 +193,8 @@ namespace WELVANO.BuildReportSDK
                 dataList.Clear();
 
                 BuildFile[] files = GetBuildReportFiles();
-                // An empty or missing file list fails here, since nothing checks it before the
-                // first element is read.
+                if (files == null || files.Length == 0)
+                    return;
                 string dirCommonPath = files[0].path;
                 foreach (var file in files)
                 {
@@ -204,9 +205,9 @@ namespace WELVANO.BuildReportSDK
                     {
                         continue;
                     }
-                    for (int i = 0; i < dirCommonPath.Length && i < path.Length; i++)
+                    for (int i = 0; i < dirCommonPath.Length; i++)
                     {
-                        if (dirCommonPath[i] == path[i])
+                        if (i < path.Length && dirCommonPath[i] == path[i])
                             continue;
                         else
                         {
@@ -216,6 +217,7 @@ namespace WELVANO.BuildReportSDK
 
                     }
                 }
+                dirCommonPath = dirCommonPath.Substring(0, dirCommonPath.LastIndexOf('/') + 1);
 
                 foreach (var file in files)
                 {
