@@ -33,16 +33,16 @@ namespace AssetBundleReporting
         public BuildReport BuildReport;
         public Object LoadedReportAsset;
         public UnityEditor.BuildTarget BuildTarget;
-        public bool IsReportPending;
-        public MobileAppendix ReportGuidLink;
+        public bool IsMobile;
+        public MobileAppendix MobileAppendix;
         public string BundlePath;
         public bool IsBundlePathValid;
         public BundlePathSourceTag BundlePathSource;
         public MobileBundleType MobileBundleType;
-        public bool HasScriptableObjects;
-        public bool IsReportCopied;
-        private BuildInfo wxChannelCombineInfo;
-        private BuildInfo xChannelCombineInfo;
+        public bool IsMiniGame;
+        public bool IsAssetBundleBuild;
+        private BuildInfo wxChannelInfo;
+        private BuildInfo dyChannelInfo;
         public BuildInfo ActivePlatformSettings;
 
         /// <summary>
@@ -55,11 +55,11 @@ namespace AssetBundleReporting
             BundlePathSource = BundlePathSourceTag.Unkonwn;
             BuildReport = null;
             IsBundlePathValid = false;
-            wxChannelCombineInfo = new BuildInfo() { ProductName = "WX", CompanyName = "WeChatWASM.WXEditorScriptObject", OutputPath = "webgl" };
-            xChannelCombineInfo = new BuildInfo() { ProductName = "DY", CompanyName = "TTSDK.Tool.StarkBuilderSettings", OutputPath = "" };
+            wxChannelInfo = new BuildInfo() { PlatformName = "WX", SettingsTypeName = "WeChatWASM.WXEditorScriptObject", OutputPath = "webgl" };
+            dyChannelInfo = new BuildInfo() { PlatformName = "DY", SettingsTypeName = "TTSDK.Tool.StarkBuilderSettings", OutputPath = "" };
             ActivePlatformSettings = null;
-            HasScriptableObjects = false;
-            IsReportCopied = false;
+            IsMiniGame = false;
+            IsAssetBundleBuild = false;
         }
 
         public void ExportBuildReport()
@@ -111,19 +111,19 @@ namespace AssetBundleReporting
             {
                 var step = BuildReport.steps[0];
                 // Only the first step is inspected; a bundle build whose first step has another
-                // name leaves IsReportCopied false.
+                // name leaves IsAssetBundleBuild false.
                 if (step.name != null && step.name.Contains("Asset Bundles"))
-                    IsReportCopied = true;
+                    IsAssetBundleBuild = true;
             }
 
             BuildTarget = BuildReport.summary.platform;
             if (BuildTarget == BuildTarget.Android || BuildTarget == BuildTarget.iOS)
             {
-                IsReportPending = true;
+                IsMobile = true;
                 if (BuildTarget == BuildTarget.Android)
                     BundlePath = SingletonBase<CommandLineConfig>.Instance.androidBundlePath;
                 else if (BuildTarget == BuildTarget.iOS)
-                    BundlePath = SingletonBase<CommandLineConfig>.Instance.loggedBundlePath;
+                    BundlePath = SingletonBase<CommandLineConfig>.Instance.iOSBundlePath;
 
                 // On mobile the command-line path is preferred; an empty or missing one falls back
                 // to the Unity output path, and the source tag records which was used.
@@ -151,7 +151,7 @@ namespace AssetBundleReporting
                     IsBundlePathValid = true;
                     // Only a file, not a directory, passes File.Exists, so a folder output path on
                     // mobile never gets a link.
-                    ReportGuidLink = MobileHelper.GenerateMobileAppendix(BundlePath, BuildReport.summary.guid.ToString());
+                    MobileAppendix = MobileHelper.GenerateMobileAppendix(BundlePath, BuildReport.summary.guid.ToString());
                 }
                 else if (string.IsNullOrEmpty(BundlePath))
                 {
@@ -168,22 +168,22 @@ namespace AssetBundleReporting
             {
                 BundlePath = BuildReport.summary.outputPath;
                 BundlePathSource = BundlePathSourceTag.FromUnityAPI;
-                LoadAssetDatabaseBundleConfig(wxChannelCombineInfo);
-                LoadAssetDatabaseBundleConfig(xChannelCombineInfo);
+                LoadMiniGameSettings(wxChannelInfo);
+                LoadMiniGameSettings(dyChannelInfo);
 
                 // WX is tested first, so when both channel export paths occur in the output path,
                 // WX settings win.
-                if (!string.IsNullOrEmpty(wxChannelCombineInfo.ReportPath) && BundlePath.Contains(wxChannelCombineInfo.ReportPath))
-                    ActivePlatformSettings = wxChannelCombineInfo;
-                else if (!string.IsNullOrEmpty(xChannelCombineInfo.ReportPath) && BundlePath.Contains(xChannelCombineInfo.ReportPath))
-                    ActivePlatformSettings = xChannelCombineInfo;
+                if (!string.IsNullOrEmpty(wxChannelInfo.ExportPath) && BundlePath.Contains(wxChannelInfo.ExportPath))
+                    ActivePlatformSettings = wxChannelInfo;
+                else if (!string.IsNullOrEmpty(dyChannelInfo.ExportPath) && BundlePath.Contains(dyChannelInfo.ExportPath))
+                    ActivePlatformSettings = dyChannelInfo;
 
                 // Both channel loads must run before this check, since it reads the flag the loads
-                // set and the ReportPath each one filled in.
-                if (HasScriptableObjects && !IsReportCopied && ActivePlatformSettings != null)
+                // set and the ExportPath each one filled in.
+                if (IsMiniGame && !IsAssetBundleBuild && ActivePlatformSettings != null)
                 {
-                    if (!string.IsNullOrEmpty(ActivePlatformSettings.Version))
-                        ActivePlatformSettings.FileSet = MiniGameHelper.CreateBuildFileSet(ActivePlatformSettings.ReportPath, ActivePlatformSettings.OutputPath);
+                    if (!string.IsNullOrEmpty(ActivePlatformSettings.AppId))
+                        ActivePlatformSettings.FileSet = MiniGameHelper.CreateBuildFileSet(ActivePlatformSettings.ExportPath, ActivePlatformSettings.OutputPath);
                 }
             }
             else
@@ -203,40 +203,40 @@ namespace AssetBundleReporting
             File.Delete(tempFileDel + ".meta");
         }
 
-        private void LoadAssetDatabaseBundleConfig(BuildInfo channelInfoXScriptableObject)
+        private void LoadMiniGameSettings(BuildInfo channelInfo)
         {
-            var bundleConfigFinds = AssetDatabase.FindAssets("t:ScriptableObject");
+            var assetGuids = AssetDatabase.FindAssets("t:ScriptableObject");
 
-            foreach (var bundleCfgFind in bundleConfigFinds)
+            foreach (var assetGuid in assetGuids)
             {
-                var allAssetPaths = AssetDatabase.GUIDToAssetPath(bundleCfgFind);
+                var assetPath = AssetDatabase.GUIDToAssetPath(assetGuid);
 
                 try
                 {
                     // Settings holds each ScriptableObject in turn; the loop stops at the matched
                     // channel settings, so they stay in it.
-                    channelInfoXScriptableObject.Settings = AssetDatabase.LoadAssetAtPath<ScriptableObject>(allAssetPaths);
+                    channelInfo.Settings = AssetDatabase.LoadAssetAtPath<ScriptableObject>(assetPath);
                 }
                 catch
                 {
-                    Debug.LogError("Exception occurred when loading scriptable object at path : " + allAssetPaths);
+                    Debug.LogError("Exception occurred when loading scriptable object at path : " + assetPath);
                     continue;
                 }
 
                 try
                 {
-                    if (channelInfoXScriptableObject.Settings != null && channelInfoXScriptableObject.ProductName == "WX")
+                    if (channelInfo.Settings != null && channelInfo.PlatformName == "WX")
                     {
-                        var settingsTypeName = channelInfoXScriptableObject.Settings.GetType().FullName;
-                        if (!string.IsNullOrEmpty(settingsTypeName) && settingsTypeName == channelInfoXScriptableObject.CompanyName)
+                        var settingsTypeName = channelInfo.Settings.GetType().FullName;
+                        if (!string.IsNullOrEmpty(settingsTypeName) && settingsTypeName == channelInfo.SettingsTypeName)
                         {
                             // Settings are read by reflection because the channel SDK types are
                             // matched only by full type name, so this compiles without those SDKs
                             // present.
-                            var projectConfField = channelInfoXScriptableObject.Settings.GetType().GetField("ProjectConf");
+                            var projectConfField = channelInfo.Settings.GetType().GetField("ProjectConf");
                             if (projectConfField != null)
                             {
-                                var getProjectConf = projectConfField.GetValue(channelInfoXScriptableObject.Settings);
+                                var getProjectConf = projectConfField.GetValue(channelInfo.Settings);
                                 if (getProjectConf != null)
                                 {
                                     var projAppIDField = getProjectConf.GetType().GetField("Appid");
@@ -244,22 +244,20 @@ namespace AssetBundleReporting
                                     // below, skipping this asset.
                                     var getAppID = projAppIDField.GetValue(getProjectConf);
                                     if (getAppID != null && !string.IsNullOrEmpty(getAppID.ToString()))
-                                        channelInfoXScriptableObject.Version = getAppID.ToString();
+                                        channelInfo.AppId = getAppID.ToString();
 
                                     var getExportFilePath = getProjectConf.GetType().GetField("DST");
                                     var getExportFilePathValue = getExportFilePath.GetValue(getProjectConf);
                                     if (getExportFilePathValue != null && !string.IsNullOrEmpty(getExportFilePathValue.ToString()))
-                                        channelInfoXScriptableObject.ReportPath = getExportFilePathValue.ToString();
+                                        channelInfo.ExportPath = getExportFilePathValue.ToString();
 
-                                    // Version and ReportPath persist across iterations, so a match
+                                    // AppId and ExportPath persist across iterations, so a match
                                     // needs both values, possibly gathered from different assets
                                     // of the matching type.
-                                    if (!string.IsNullOrEmpty(channelInfoXScriptableObject.Version) && !string.IsNullOrEmpty(channelInfoXScriptableObject.ReportPath))
+                                    if (!string.IsNullOrEmpty(channelInfo.AppId) && !string.IsNullOrEmpty(channelInfo.ExportPath))
                                     {
-                                        HasScriptableObjects = true;
-                                        // BuildTarget here receives the JSON text of the settings
-                                        // object, not a platform value.
-                                        channelInfoXScriptableObject.BuildTarget = JsonUtility.ToJson(channelInfoXScriptableObject.Settings);
+                                        IsMiniGame = true;
+                                        channelInfo.ConfigJson = JsonUtility.ToJson(channelInfo.Settings);
                                         return;
                                     }
                                 }
@@ -268,36 +266,36 @@ namespace AssetBundleReporting
                     }
 
                     //抖音小游戏        FindAssets()获取的路径为 "Assets/TTCache/StarkBuilderSettings.asset"
-                    if (channelInfoXScriptableObject.Settings != null && channelInfoXScriptableObject.ProductName == "DY")
+                    if (channelInfo.Settings != null && channelInfo.PlatformName == "DY")
                     {
-                        var settingsTypeName = channelInfoXScriptableObject.Settings.GetType().FullName;
-                        if (!string.IsNullOrEmpty(settingsTypeName) && settingsTypeName == channelInfoXScriptableObject.CompanyName)
+                        var settingsTypeName = channelInfo.Settings.GetType().FullName;
+                        if (!string.IsNullOrEmpty(settingsTypeName) && settingsTypeName == channelInfo.SettingsTypeName)
                         {
-                            var getDyAppId = channelInfoXScriptableObject.Settings.GetType().GetProperty("appId");
+                            var getDyAppId = channelInfo.Settings.GetType().GetProperty("appId");
                             if (getDyAppId != null)
                             {
-                                var getAppID = getDyAppId.GetValue(channelInfoXScriptableObject.Settings, null);
+                                var getAppID = getDyAppId.GetValue(channelInfo.Settings, null);
                                 if (getAppID != null && !string.IsNullOrEmpty(getAppID.ToString()))
-                                    channelInfoXScriptableObject.Version = getAppID.ToString();
+                                    channelInfo.AppId = getAppID.ToString();
                             }
 
                             // Tries "webGLOutputDir" first and falls back to "OutputDir", covering
                             // settings types that name the field either way.
-                            var getExportFilePath = channelInfoXScriptableObject.Settings.GetType().GetField("webGLOutputDir");
+                            var getExportFilePath = channelInfo.Settings.GetType().GetField("webGLOutputDir");
                             if (getExportFilePath == null)
-                                getExportFilePath = channelInfoXScriptableObject.Settings.GetType().GetField("OutputDir");
+                                getExportFilePath = channelInfo.Settings.GetType().GetField("OutputDir");
 
                             if (getExportFilePath != null)
                             {
-                                var getExportFilePathValue = getExportFilePath.GetValue(channelInfoXScriptableObject.Settings);
+                                var getExportFilePathValue = getExportFilePath.GetValue(channelInfo.Settings);
                                 if (getExportFilePathValue != null && !string.IsNullOrEmpty(getExportFilePathValue.ToString()))
-                                    channelInfoXScriptableObject.ReportPath = getExportFilePathValue.ToString();
+                                    channelInfo.ExportPath = getExportFilePathValue.ToString();
                             }
 
-                            if (!string.IsNullOrEmpty(channelInfoXScriptableObject.Version) && !string.IsNullOrEmpty(channelInfoXScriptableObject.ReportPath))
+                            if (!string.IsNullOrEmpty(channelInfo.AppId) && !string.IsNullOrEmpty(channelInfo.ExportPath))
                             {
-                                HasScriptableObjects = true;
-                                channelInfoXScriptableObject.BuildTarget = JsonUtility.ToJson(channelInfoXScriptableObject.Settings);
+                                IsMiniGame = true;
+                                channelInfo.ConfigJson = JsonUtility.ToJson(channelInfo.Settings);
                                 return;
                             }
                         }
@@ -305,7 +303,7 @@ namespace AssetBundleReporting
                 }
                 catch
                 {
-                    Debug.LogError("Exception occurred when fetching field info of scriptable object at path :" + allAssetPaths);
+                    Debug.LogError("Exception occurred when fetching field info of scriptable object at path :" + assetPath);
                     continue;
                 }
             }
@@ -315,11 +313,11 @@ namespace AssetBundleReporting
         {
             OutputDirectory = null;
             BuildReport = null;
-            ReportGuidLink = null;
+            MobileAppendix = null;
             BundlePath = null;
             MobileBundleType = MobileBundleType.Unknown;
-            wxChannelCombineInfo = null;
-            xChannelCombineInfo = null;
+            wxChannelInfo = null;
+            dyChannelInfo = null;
         }
     }
 }

@@ -7,13 +7,13 @@ namespace BuildInfos
     /// </summary>
     class BuildInfo
     {
-        public string ProductName;
-        public string CompanyName;
+        public string PlatformName;
+        public string SettingsTypeName;
         public string OutputPath;
         public ScriptableObject Settings;
-        public string Version;
-        public string BuildTarget;
-        public string ReportPath;
+        public string AppId;
+        public string ConfigJson;
+        public string ExportPath;
         /// <summary>
         /// The compressed code and data files found in the output folder, with their sizes.
         /// </summary>

@@ -70,8 +70,8 @@ namespace BuildSummaryExport {
 
             // While a report is still pending and a linked object exists, the size comes from that
             // object instead of the summary's total size.
-            if (SingletonBase<BuildReportExporter2>.Instance.IsReportPending && SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink != null) {
-                linkedSize = SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink.BuildSize;
+            if (SingletonBase<BuildReportExporter2>.Instance.IsMobile && SingletonBase<BuildReportExporter2>.Instance.MobileAppendix != null) {
+                linkedSize = SingletonBase<BuildReportExporter2>.Instance.MobileAppendix.BuildSize;
                 sizeText = linkedSize.ToString ();
             } else {
                 // totalSize is unsigned, so this branch keeps a separate ulong rather than reusing

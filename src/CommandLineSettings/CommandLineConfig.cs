@@ -11,7 +11,7 @@ namespace CommandLineSettings {
         public string tempValue;
         public string pendingText;
         public string androidBundlePath;
-        public string loggedBundlePath;
+        public string iOSBundlePath;
         public string logFile;
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -23,7 +23,7 @@ namespace CommandLineSettings {
 
             { androidBundlePath = string.Empty; }
 
-            { loggedBundlePath = string.Empty; }
+            { iOSBundlePath = string.Empty; }
         }
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -72,8 +72,8 @@ namespace CommandLineSettings {
             // string set on reset.
             arguments.TryGetValue ("-AndroidBundlePath".ToLower (), out androidBundlePath);
             Debug.Log (androidBundlePath);
-            arguments.TryGetValue ("-AndroidBundlePath".ToLower (), out loggedBundlePath);
-            Debug.Log (loggedBundlePath);
+            arguments.TryGetValue ("-AndroidBundlePath".ToLower (), out iOSBundlePath);
+            Debug.Log (iOSBundlePath);
             arguments.TryGetValue ("-logFile".ToLower (), out logFile);
         }
 

@@ -104,7 +104,7 @@ namespace WELVANO.BuildReportSDK
             string tempRootDirAbs = BuildReportHelpers.NormalizePath(Path.GetFullPath("Temp"));
             if(BuildReportRunnerInternal.DebugMode)
                 Debug.Log("TempRoot:  " + tempRootDirAbs);
-            if (SingletonBase<BuildReportExporter2>.Instance.IsReportPending && SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink != null && !SingletonBase<BuildReportExporter2>.Instance.IsReportCopied)
+            if (SingletonBase<BuildReportExporter2>.Instance.IsMobile && SingletonBase<BuildReportExporter2>.Instance.MobileAppendix != null && !SingletonBase<BuildReportExporter2>.Instance.IsAssetBundleBuild)
             {
                 dataList.Add("File");
                 dataList.Add("UncompressedSize");
@@ -121,8 +121,8 @@ namespace WELVANO.BuildReportSDK
                 // The common prefix starts as the first appendix path and is cut to the longest
                 // prefix shared with every non-temp path, then back to its last folder, so the rows
                 // show paths relative to that folder.
-                string commonPath = SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink.Files[0].FullName();
-                foreach (var file in SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink.Files)
+                string commonPath = SingletonBase<BuildReportExporter2>.Instance.MobileAppendix.Files[0].FullName();
+                foreach (var file in SingletonBase<BuildReportExporter2>.Instance.MobileAppendix.Files)
                 {
                     var path = BuildReportHelpers.NormalizePath(file.FullName());
                     if (path.StartsWith(tempRootDirAbs))
@@ -143,7 +143,7 @@ namespace WELVANO.BuildReportSDK
                 }
                 commonPath = commonPath.Substring(0, commonPath.LastIndexOf('/') + 1);
 
-                foreach (var file in SingletonBase<BuildReportExporter2>.Instance.ReportGuidLink.Files)
+                foreach (var file in SingletonBase<BuildReportExporter2>.Instance.MobileAppendix.Files)
                 {
                     var path = BuildReportHelpers.NormalizePath(file.FullName());
                     if (path.StartsWith(tempRootDirAbs))
@@ -162,7 +162,7 @@ namespace WELVANO.BuildReportSDK
                     dataList.Clear();
                 }
             }
-            else if (SingletonBase<BuildReportExporter2>.Instance.HasScriptableObjects && SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings!=null && !SingletonBase<BuildReportExporter2>.Instance.IsReportCopied)
+            else if (SingletonBase<BuildReportExporter2>.Instance.IsMiniGame && SingletonBase<BuildReportExporter2>.Instance.ActivePlatformSettings!=null && !SingletonBase<BuildReportExporter2>.Instance.IsAssetBundleBuild)
             {
                 dataList.Add("File");
                 dataList.Add("UncompressedSize");
