@@ -31,30 +31,26 @@ namespace BuildFileSets
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static List<FileRecords.FileRecord> CollectFiles(object directory)
+        private static List<FileRecords.FileRecord> CollectFiles(string directory)
         {
             List<string> wasmFiles = new List<string>();
             List<string> dataFiles = new List<string>();
             List<string> rawWasmFiles = new List<string>();
             List<string> rawDataFiles = new List<string>();
             List<FileRecords.FileRecord> records = new List<FileRecords.FileRecord>();
-            string[] patterns = wasmPatterns;
-            for (int i = 0; i < patterns.Length; i++)
+            foreach (string searchPattern in wasmPatterns)
             {
-                string searchPattern = patterns[i];
                 // Searches every subfolder; throws if the folder is missing.
-                wasmFiles.AddRange(Directory.GetFiles((string)directory, searchPattern, SearchOption.AllDirectories));
+                wasmFiles.AddRange(Directory.GetFiles(directory, searchPattern, SearchOption.AllDirectories));
             }
-            string[] patterns2 = dataPatterns;
-            for (int j = 0; j < patterns2.Length; j++)
+            foreach (string searchPattern in dataPatterns)
             {
-                string searchPattern2 = patterns2[j];
-                dataFiles.AddRange(Directory.GetFiles((string)directory, searchPattern2, SearchOption.AllDirectories));
+                dataFiles.AddRange(Directory.GetFiles(directory, searchPattern, SearchOption.AllDirectories));
             }
             // Raw files are matched by exact name, so the raw size is taken from whichever copy
             // comes first, even from a different subfolder.
-            rawWasmFiles.AddRange(Directory.GetFiles((string)directory, "webgl.wasm", SearchOption.AllDirectories));
-            rawDataFiles.AddRange(Directory.GetFiles((string)directory, "webgl.data", SearchOption.AllDirectories));
+            rawWasmFiles.AddRange(Directory.GetFiles(directory, "webgl.wasm", SearchOption.AllDirectories));
+            rawDataFiles.AddRange(Directory.GetFiles(directory, "webgl.data", SearchOption.AllDirectories));
             if (wasmFiles.Count > 0)
             {
                 FileInfo wasmInfo = new FileInfo(wasmFiles[0]);

@@ -88,7 +88,7 @@ namespace ZipArchive
             // first.
             for (int offset = 4; offset <= 65557; offset++)
             {
-                stream.Seek((long)(-offset), SeekOrigin.End);
+                stream.Seek(-offset, SeekOrigin.End);
                 byte[] buffer = new byte[4];
                 stream.Read(buffer, 0, 4);
                 if (buffer.SequenceEqual(marker))

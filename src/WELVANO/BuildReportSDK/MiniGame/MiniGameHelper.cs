@@ -13,12 +13,11 @@ namespace WELVANO.BuildReportSDK.MiniGame
         /// 获取跟游戏数据相关的统计信息
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static BuildFileSet CreateBuildFileSet(object directory, object relativePath)
+        internal static BuildFileSet CreateBuildFileSet(string directory, string relativePath)
         {
             // Path.Combine returns relativePath alone when it is rooted.
-            string fullDataPath = Path.Combine((string)directory, (string)relativePath);
-            BuildFileSet result = new BuildFileSet(fullDataPath);
-            return result;
+            string fullDataPath = Path.Combine(directory, relativePath);
+            return new BuildFileSet(fullDataPath);
         }
     }
 }
