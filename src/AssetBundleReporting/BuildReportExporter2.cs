@@ -145,12 +145,12 @@ namespace AssetBundleReporting
                 }
 
                 // Rechecks existence after the fallback, since the Unity output path may itself be
-                // empty or absent; a GUID link is created only for an existing file.
+                // empty or absent; an appendix is read only for an existing file.
                 if (!string.IsNullOrEmpty(BundlePath) && File.Exists(BundlePath))
                 {
                     IsBundlePathValid = true;
                     // Only a file, not a directory, passes File.Exists, so a folder output path on
-                    // mobile never gets a link.
+                    // mobile never gets an appendix.
                     MobileAppendix = MobileHelper.GenerateMobileAppendix(BundlePath, BuildReport.summary.guid.ToString());
                 }
                 else if (string.IsNullOrEmpty(BundlePath))

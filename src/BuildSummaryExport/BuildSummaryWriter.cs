@@ -7,7 +7,6 @@ namespace BuildSummaryExport {
     using AssetBundleReporting;
     using CsvOutput;
     using Files;
-    using String = System.String;
 
     /// <summary>
     /// Writes the build summary as a two-column Key,Value CSV named summary.csv in the exporter's
@@ -17,74 +16,61 @@ namespace BuildSummaryExport {
         List<string> rowBuffer;
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        void WriteRow (StreamWriter writer, String key, String value) {
+        void WriteRow (StreamWriter writer, string key, string value) {
             // The buffer is created on first use and reused for every row, so each call adds no
             // new list.
-            if (rowBuffer == null) { rowBuffer = new List<String> (2); }
+            if (rowBuffer == null) { rowBuffer = new List<string> (2); }
 
-            { rowBuffer.Clear (); }
-            { rowBuffer.Add (key); }
-            { rowBuffer.Add (value); }
+            rowBuffer.Clear ();
+            rowBuffer.Add (key);
+            rowBuffer.Add (value);
             // The buffer always holds exactly two cells here, matching the count passed.
             CsvHelper.WriteRow (writer, rowBuffer, 2);
 
-            { rowBuffer.Clear (); }
+            rowBuffer.Clear ();
         }
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void WriteSummary () {
-            StreamWriter writer;
-            UnityEditor.Build.Reporting.BuildReport report;
-            UnityEditor.Build.Reporting.BuildSummary summary;
             string sizeText;
-            long linkedSize;
-            ulong reportedSize;
 
-            {
-                // The writer comes from a shared cache and is flushed, not closed, at the end, so
-                // it stays open for other users.
-                writer = SingletonBase<LogWriterCache>.Instance.GetOrOpenWriter (SingletonBase<BuildReportExporter2>.Instance.OutputDirectory + "summary.csv");
-            }
-            { report = SingletonBase<BuildReportExporter2>.Instance.BuildReport; }
+            // The writer comes from a shared cache and is flushed, not closed, at the end, so
+            // it stays open for other users.
+            StreamWriter writer = SingletonBase<LogWriterCache>.Instance.GetOrOpenWriter (SingletonBase<BuildReportExporter2>.Instance.OutputDirectory + "summary.csv");
+            BuildSummary summary = SingletonBase<BuildReportExporter2>.Instance.BuildReport.summary;
 
-            summary = report.summary;
+            WriteRow (writer, "Key", "Value");
 
-            { WriteRow (writer, "Key", "Value"); }
+            WriteRow (writer, "Name", UnityEngine.Application.productName);
 
-            { WriteRow (writer, "Name", UnityEngine.Application.productName); }
+            WriteRow (writer, "Platform", summary.platform.ToString ());
 
-            { WriteRow (writer, "Platform", summary.platform.ToString ()); }
+            WriteRow (writer, "BuildResult", summary.result.ToString ());
 
-            { WriteRow (writer, "BuildResult", summary.result.ToString ()); }
+            WriteRow (writer, "OutputPath", string.Format ("[{0}][{1}]{2}", SingletonBase<BuildReportExporter2>.Instance.BundlePathSource.ToString (), SingletonBase<BuildReportExporter2>.Instance.IsBundlePathValid ? "Found" : "NotFound", SingletonBase<BuildReportExporter2>.Instance.BundlePath));
 
-            { WriteRow (writer, "OutputPath", String.Format ("[{0}][{1}]{2}", SingletonBase<BuildReportExporter2>.Instance.BundlePathSource.ToString (), SingletonBase<BuildReportExporter2>.Instance.IsBundlePathValid ? "Found" : "NotFound", SingletonBase<BuildReportExporter2>.Instance.BundlePath)); }
-
-            { WriteRow (writer,
+            WriteRow (writer,
                 "StartTime",
-                summary.buildStartedAt.ToLocalTime ().ToString ("yy-MM-dd HH:mm:ss")); }
+                summary.buildStartedAt.ToLocalTime ().ToString ("yy-MM-dd HH:mm:ss"));
 
-            { WriteRow (
+            WriteRow (
                 writer,
                 "TotalTime",
-                summary.totalTime.TotalSeconds.ToString ()); }
+                summary.totalTime.TotalSeconds.ToString ());
 
-            // While a report is still pending and a linked object exists, the size comes from that
-            // object instead of the summary's total size.
+            // For a mobile build whose archive was read, the size is the archive's length on disk
+            // instead of the summary's total size.
             if (SingletonBase<BuildReportExporter2>.Instance.IsMobile && SingletonBase<BuildReportExporter2>.Instance.MobileAppendix != null) {
-                linkedSize = SingletonBase<BuildReportExporter2>.Instance.MobileAppendix.BuildSize;
-                sizeText = linkedSize.ToString ();
+                sizeText = SingletonBase<BuildReportExporter2>.Instance.MobileAppendix.BuildSize.ToString ();
             } else {
-                // totalSize is unsigned, so this branch keeps a separate ulong rather than reusing
-                // linkedSize.
-                reportedSize = summary.totalSize;
-                { sizeText = reportedSize.ToString (); }
+                sizeText = summary.totalSize.ToString ();
             }
 
-            { WriteRow (writer, "TotalSize", sizeText); }
+            WriteRow (writer, "TotalSize", sizeText);
 
-            { WriteRow (writer, "Options", summary.options.ToString ()); }
+            WriteRow (writer, "Options", summary.options.ToString ());
 
-            { writer.Flush (); }
+            writer.Flush ();
         }
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

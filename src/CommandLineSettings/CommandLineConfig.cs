@@ -19,11 +19,11 @@ namespace CommandLineSettings {
             // logFile is not reset here, so it keeps its last value until LoadArguments runs.
             tempValue = string.Empty;
 
-            { pendingText = string.Empty; }
+            pendingText = string.Empty;
 
-            { androidBundlePath = string.Empty; }
+            androidBundlePath = string.Empty;
 
-            { iOSBundlePath = string.Empty; }
+            iOSBundlePath = string.Empty;
         }
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
