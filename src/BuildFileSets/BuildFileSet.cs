@@ -24,7 +24,6 @@ namespace BuildFileSets
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [SpecialName]
         internal FileRecords.FileRecord[] Files()
         {
             return files;

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace BuildInfos
 {
     /// <summary>
-    /// Collected details of one build, gathered for the build report.
+    /// The settings of one mini-game channel (WX or DY), read from its ScriptableObject.
     /// </summary>
     class BuildInfo
     {
